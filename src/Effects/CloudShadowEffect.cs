@@ -69,6 +69,7 @@ namespace RenriLia.Effects
             _framebuffers = new FrameBufferRef[Enum.GetNames(typeof(EnumShadowEffectsFBO)).Length];
             _mod.Events.OnShaderProgramLoaded += OnShaderProgramLoaded;
             _mod.Events.OnUpdatingFogAndLightProgramUniforms += OnUpdatingFogAndLightProgramUniforms;
+            _mod.Events.OnInitCloudmapTiles += OnInitCloudmapTiles;
 
             _renderers.Add(new SydanexRenderer(RenderParams.CloudShadowMap, OnShadowFar));
             _renderers.Add(new SydanexRenderer(RenderParams.CloudShadowBlur, OnOpaque));
@@ -281,6 +282,10 @@ namespace RenriLia.Effects
 
         protected override void ClearExternalReferences() => _cloudmapRenderer = null;
 
+        // The cloud mod rebuilt its map, maybe with a new texture and tile length: the next frame
+        // fetches it again and resizes the maps, as the first frame did.
+        private void OnInitCloudmapTiles(CloudRendererMap map) => StartFirstFrameInitializer();
+
         internal override void OnFirstFrameRendered()
         {
             if (_cloudmapRenderer == null)
@@ -329,8 +334,8 @@ namespace RenriLia.Effects
 
             // The framebuffer and blend state are saved so the game's opaque pass continues
             // unchanged after this detour.
-            var prevFbo = FetchCurrentFBO();
-            var blendState = FetchCurrentBlendState();
+            var prevFbo = FetchCurrentFBO("DrawCloudShadow");
+            var blendState = FetchCurrentBlendState("DrawCloudShadow");
 
             var cloudShadowMarchTexture = _newTextureNames[CloudShadowMarchHandle];
             var cloudShadowBlurTexture = _newTextureNames[CloudShadowBlurHandle];
@@ -507,6 +512,7 @@ namespace RenriLia.Effects
             _mod.CApi.Settings.Int.RemoveWatcher("shadowMapQuality", _shadowQualityWatcher);
             _mod.Events.OnShaderProgramLoaded -= OnShaderProgramLoaded;
             _mod.Events.OnUpdatingFogAndLightProgramUniforms -= OnUpdatingFogAndLightProgramUniforms;
+            _mod.Events.OnInitCloudmapTiles -= OnInitCloudmapTiles;
             _mod.ModSettings.OnShadowEffectsEnabledChanged -= OnEnabledChanged;
             _mod.ModSettings.OnCloudShadowsEnabledChanged -= OnEnabledChanged;
         }

@@ -16,7 +16,7 @@ namespace RenriLia.Effects
     /// Culls stored chunks in a compute pass, then draws the surviving chunks as points into a
     /// framebuffer that writes to the primary colour target and has its own depth texture.
     /// </summary>
-    internal class RenderHorizonEffect : EffectManager {
+    internal class RenderHorizonEffect(RenriLiaModSystem mod, FeedbackRegion processorFeedbackRegion) : EffectManager(mod) {
         #region Fields
         Size2i _screenSize;
         MeshRef _quad;
@@ -25,11 +25,9 @@ namespace RenriLia.Effects
         RenderHorizonDrawProgram _horizonProgram;
         const string HorizonDepthHandle = "horizondepth";
         int _horizonCommandBuffer, _horizonChunkUniformSSBO, _horizonAtomicCountBuffer;
-        readonly FeedbackRegion _processorFeedbackRegion;
+        // Initialized before the base constructor runs LoadEffect, which reads it.
+        readonly FeedbackRegion _processorFeedbackRegion = processorFeedbackRegion;
         #endregion
-        public RenderHorizonEffect(RenriLiaModSystem mod, FeedbackRegion processorFeedbackRegion) : base(mod) {
-            _processorFeedbackRegion = processorFeedbackRegion;
-        }
         protected override string EffectID => "RenderHorizon";
         protected override void LoadEffect() {
             _mod.Mod.Logger.Notification("[SydanexsShadow] Initializing RenderHorizon.");

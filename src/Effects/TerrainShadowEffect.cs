@@ -18,7 +18,7 @@ using RenriLia.RenriLia;
 
 namespace RenriLia.Effects
 {
-    internal class TerrainShadowEffect : EffectManager
+    internal class TerrainShadowEffect(RenriLia.RenriLiaModSystem mod, FeedbackRegion processorFeedbackRegion) : EffectManager(mod)
     {
         private Size2i _screenSize;
         private MeshRef _quad;
@@ -53,14 +53,10 @@ namespace RenriLia.Effects
         /// <summary>
         /// X is the near map edge length and Y the far one; both maps are square.
         /// </summary>
-        private readonly Vec2i _terrainShadowMapSizes;
+        private readonly Vec2i _terrainShadowMapSizes = new Vec2i(2048,1024);
         private NamedUBO _shadowmapMatrixUBO;
-        private readonly FeedbackRegion _processorFeedbackRegion;
-
-        public TerrainShadowEffect(RenriLia.RenriLiaModSystem mod, FeedbackRegion processorFeedbackRegion) : base(mod) {
-            _terrainShadowMapSizes = new Vec2i(2048,1024);
-            _processorFeedbackRegion = processorFeedbackRegion;
-        }
+        // Initialized before the base constructor runs LoadEffect, which reads both fields.
+        private readonly FeedbackRegion _processorFeedbackRegion = processorFeedbackRegion;
 
         protected override string EffectID => "TerrainShadow";
         protected override void LoadEffect()

@@ -11,7 +11,7 @@ namespace RenriLia.Programs
 	/// Renders screen-space reflections. Uniform setters queue a value only when it differs from
 	/// the cached field, so the cache must always mirror what the shader last received.
 	/// </summary>
-	internal class ScreenSpaceReflectionShaderProgram(RenriLiaModSystem cf) : UniformQueueShaderProgram
+	internal class ScreenSpaceReflectionShaderProgram(RenriLiaModSystem cf) : UniformQueueShaderProgram("renrilia", cf.LogInterceptor)
 	{
 		private int _gBuffer;
 		private int _cameraDepth;

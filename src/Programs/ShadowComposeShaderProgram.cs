@@ -9,7 +9,7 @@ namespace RenriLia.Programs
 	/// <summary>
 	/// Composes terrain and cloud shadows. Same change-only uniform cache as the other programs.
 	/// </summary>
-	class ShadowComposeShaderProgram(RenriLiaModSystem cf) : UniformQueueShaderProgram
+	class ShadowComposeShaderProgram(RenriLiaModSystem cf) : UniformQueueShaderProgram("renrilia", cf.LogInterceptor)
 	{
 		private bool _uniformsReady;
 		private bool _terrainShadowsEnabled;

@@ -1,6 +1,5 @@
 using RenriLia.Utils;
 using OpenTK.Graphics.OpenGL;
-using OpenTK.Mathematics;
 using System;
 using System.Collections.Generic;   // Dictionary
 

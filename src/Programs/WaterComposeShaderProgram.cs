@@ -10,7 +10,7 @@ using static OpenTK.Graphics.OpenGL.GL;
 
 namespace RenriLia.Programs
 {
-    internal partial class WaterComposeShaderProgram : UniformQueueShaderProgram
+    internal partial class WaterComposeShaderProgram(RenriLiaModSystem ci) : UniformQueueShaderProgram("renrilia", ci.LogInterceptor)
     {
         #region Private Fields
         private bool _skyboxReflectionsEnabled;
@@ -44,7 +44,7 @@ namespace RenriLia.Programs
         #region Private Properties
         private OnSettingsChanged<int> _viewDistanceWatcher;
 
-        private readonly Events _modEvents;
+        private readonly Events _modEvents = ci.Events;
         private SettingsManager _modSettings => ci.ModSettings;
         private ISettings _gameSettings => ci.CApi.Settings;
         #endregion

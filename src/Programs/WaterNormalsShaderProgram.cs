@@ -12,7 +12,7 @@ namespace RenriLia.Programs;
 /// Shader wrapper for the water surface; each property sends its uniform only when the value
 /// changes, so repeated per-frame assignments of an unchanged value cost nothing.
 /// </summary>
-internal class WaterNormalsShaderProgram(RenriLiaModSystem cj) : UniformQueueShaderProgram {
+internal class WaterNormalsShaderProgram(RenriLiaModSystem cj) : UniformQueueShaderProgram("renrilia", cj.LogInterceptor) {
   private SettingsManager _modSettings => cj.ModSettings;
   private Events _modEvents => cj.Events;
   private ISettings _gameSettings => cj.CApi.Settings;

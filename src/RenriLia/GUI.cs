@@ -344,7 +344,7 @@ namespace RenriLia.RenriLia
             if(ImGui.IsItemHovered()){
                 // Tooltips wrap at 35 font-size widths.
                 ImGui.PushTextWrapPos(ImGui.GetFontSize() * 35.0f);
-                ImGui.SetItemTooltip(tooltip);
+                ImGui.SetTooltip(tooltip);
                 ImGui.PopTextWrapPos();
             }
         }

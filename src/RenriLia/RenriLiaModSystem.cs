@@ -28,6 +28,7 @@ namespace RenriLia.RenriLia
         private SydanexWater _sydanexWater;
         private CloudShadowEffect _cloudShadowEffect;
         private TerrainShadowEffect _terrainShadowEffect;
+        private RenderHorizonEffect _renderHorizonEffect;
         private GUI _configWindow;
         private SydanexRenderer _reloadRenderer;
         public VariableTracker _debugger;
@@ -86,7 +87,7 @@ namespace RenriLia.RenriLia
             // Shader includes must be registered before any effect compiles a shader that includes
             // them.
             AddIncludesToShaderRegistry();
-            // Two feedback regions are reserved; terrain shadows take region 0.
+            // Two feedback regions are reserved; terrain shadows take region 0, the horizon region 1.
             StartMemoryManager(2);
             StartEffects(EffectLoadFlags.AllEffects);
 
@@ -128,6 +129,11 @@ namespace RenriLia.RenriLia
                 {
                     _terrainShadowEffect?.Dispose();
                     _terrainShadowEffect = new(this, MemoryManager.FeedbackRegions[0]);
+                }
+                if (flags.HasFlag(EffectLoadFlags.RenderHorizon))
+                {
+                    _renderHorizonEffect?.Dispose();
+                    _renderHorizonEffect = new(this, MemoryManager.FeedbackRegions[1]);
                 }
             }
         }
@@ -230,6 +236,7 @@ namespace RenriLia.RenriLia
             _sydanexWater?.Dispose();
             _cloudShadowEffect?.Dispose();
             _terrainShadowEffect?.Dispose();
+            _renderHorizonEffect?.Dispose();
             MemoryManager.Dispose();
             base.Dispose();
             _disposed = true;

@@ -1,4 +1,3 @@
-using RenriLia.Extensions;
 using System;
 using System.Collections.Generic;
 using System.Linq;
