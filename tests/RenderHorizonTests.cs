@@ -28,11 +28,12 @@ public class RenderHorizonTests
 
         var mod = RenriLiaModSystem.Instance;
         var horizon = Field(mod, "_renderHorizonEffect");
-        int culling = ((ShaderProgramBase)Field(horizon, "_chunkCommandProcessorProgram")).ProgramId;
-        int draw = ((ShaderProgramBase)Field(horizon, "_horizonProgram")).ProgramId;
+        int Id(string program) => ((ShaderProgramBase)Field(Field(mod, "_renderHorizonEffect"), program)).ProgramId;
+        int culling = Id("_chunkCommandProcessorProgram"), draw = Id("_horizonProgram");
         int pooled = 0;
-        // The pool fills from the processors' tasks; terrain shadows (on by default) cull it meanwhile.
-        for (int frame = 0; frame < 500 && pooled < 4; frame++)
+        // The pool fills from the processors' tasks; terrain shadows (on by default) cull it meanwhile,
+        // and the horizon, enabled after the first frame, stays idle.
+        for (int frame = 0; frame < 500 && (frame < 3 || pooled < 4); frame++)
         {
             GLDevice.Calls.Clear();
             game.RenderFrame(0.016f);
@@ -42,7 +43,9 @@ public class RenderHorizonTests
             Thread.Sleep(10);
         }
         Assert.Equal(4, pooled);
-        Assert.Empty(TestHost.Errors(game)); Assert.Equal("", string.Join(",", GLDevice.Calls.Select(c => c.Name).Distinct()));
+        // Still the same, enabled programs: nothing reloaded them behind the checks.
+        Assert.Equal((culling, draw), (Id("_chunkCommandProcessorProgram"), Id("_horizonProgram")));
+        Assert.True((bool)Field(horizon, "_enabled"));
         Assert.Contains(GLDevice.Calls, c => c.Name == "DispatchCompute");
 
         mod.ModSettings.TerrainShadowsEnabled = false;

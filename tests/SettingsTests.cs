@@ -81,8 +81,10 @@ public class SettingsTests
             Click(game, save);
             Assert.Contains("\"WaterEffectsEnabled\": false", File.ReadAllText(ConfigFile(data)));
 
-            // Hidden again, the window takes no clicks.
-            game.PressKey(GlKeys.K);
+            // K hides it again and it takes no clicks. A frame first, so that ImGui no longer
+            // holds the keyboard for the clicked button.
+            game.RenderFrame(Dt);
+            Assert.True(game.PressKey(GlKeys.K));
             game.RenderFrame(Dt);
             Click(game, checkbox);
             Assert.False(settings.WaterEffectsEnabled);
@@ -98,6 +100,8 @@ public class SettingsTests
         var game = new ClientMain(dataPath);
         game.AddMod(new ModInfo { ModID = "fluffyclouds", Name = "FluffyClouds" }, typeof(FluffyCloudsModSystem).Assembly);
         game.AddMod(AppContext.BaseDirectory);
+        // The test output, the mod folder here, holds the VSImGui stand-in as well.
+        game.Mods.ForEach(mod => mod.Systems.RemoveAll(system => system is ImGuiModSystem));
         game.Start();
         return game;
     }

@@ -87,7 +87,7 @@ internal class SettingsManager
     public int CascadeCount { get => _config.CascadeCount; set => _config.CascadeCount = value; }
     public bool ExtendShadowmapCascades { get => _config.ExtendShadowmapCascades; set => Set(ref _config.ExtendShadowmapCascades, value, OnExtendShadowmapCascadesChanged); }
     public bool MixWithBaseShadows { get => _config.MixWithBaseShadows; set => _config.MixWithBaseShadows = value; }
-    public bool RenderHorizonEnabled { get => _config.RenderHorizonEnabled; set => Set(ref _config.RenderHorizonEnabled, value, OnRenderHorizonEnabledChanged); }
+    public bool RenderHorizonEnabled => _config.RenderHorizonEnabled;
 
     // Debug values live for the session only and are never written to the file.
     public bool Debug0Enabled { get; set; }

@@ -9,7 +9,7 @@ internal record struct ChunkUnloadData(PoolChunk Chunk);
 internal class UnloadProcessor : ChunkAsyncProcessor<ChunkUnloadData>
 {
 
-    protected override string ProcessName => "ChunkVisibility";
+    protected override string ProcessName => "ChunkUnload";
     protected override int GetItemHash(ChunkUnloadData item) => item.Chunk.ChunkHash;
     protected override int GetItemProcessId(ChunkUnloadData item) => (int)BaseProcessType.Unloading;
 
