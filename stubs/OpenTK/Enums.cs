@@ -6,7 +6,6 @@ public enum PixelType { UnsignedByte = 0x1401, UnsignedInt = 0x1405, Float = 0x1
 public enum PixelInternalFormat { Rgba8 = 0x8058, DepthComponent24 = 0x81A6, R16f = 0x822D, R32ui = 0x8236, Rgba16f = 0x881A }
 public enum SizedInternalFormat { Rgba8 = 0x8058, DepthComponent24 = 0x81A6, R16f = 0x822D, R32ui = 0x8236, Rgba32f = 0x8814, Rgba16f = 0x881A }
 [Flags] public enum BufferStorageFlags { None = 0, DynamicStorageBit = 0x0100 }
-public enum BufferUsageHint { StreamDraw = 0x88E0, StaticDraw = 0x88E4, DynamicDraw = 0x88E8 }
 public enum BufferRangeTarget { UniformBuffer = 0x8A11, ShaderStorageBuffer = 0x90D2, AtomicCounterBuffer = 0x92C0 }
 public enum BufferTarget { ParameterBuffer = 0x80EE, ArrayBuffer = 0x8892, ElementArrayBuffer = 0x8893, UniformBuffer = 0x8A11, DrawIndirectBuffer = 0x8F3F, ShaderStorageBuffer = 0x90D2 }
 public enum GetProgramParameterName { LinkStatus = 0x8B82 }
@@ -17,26 +16,22 @@ public enum EnableCap { CullFace = 0x0B44, DepthTest = 0x0B71, Blend = 0x0BE2, P
 public enum TextureTarget { Texture2D = 0x0DE1, Texture2DArray = 0x8C1A, TextureCubeMap = 0x8513, TextureCubeMapPositiveX = 0x8515 }
 public enum TextureTarget2d { Texture2D = 0x0DE1, TextureCubeMap = 0x8513 }
 public enum TextureTarget3d { Texture2DArray = 0x8C1A }
-public enum GenerateMipmapTarget { Texture2D = 0x0DE1, Texture2DArray = 0x8C1A }
 public enum TextureParameterName { TextureMagFilter = 0x2800, TextureMinFilter = 0x2801, TextureMaxLevel = 0x813D, TextureCompareMode = 0x884C, TextureCompareFunc = 0x884D }
 public enum TextureMinFilter { Nearest = 0x2600, Linear = 0x2601, LinearMipmapLinear = 0x2703 }
 public enum TextureMagFilter { Nearest = 0x2600, Linear = 0x2601 }
 public enum TextureCompareMode { CompareRefToTexture = 0x884E, CompareRToTexture = 0x884E }
 public enum DepthFunction { Less = 0x0201, Lequal = 0x0203 }
-public enum All { Nearest = 0x2600, Signaled = 0x9119 }
+public enum All { Nearest = 0x2600 }
 public enum TextureAccess { ReadOnly = 0x88B8, WriteOnly = 0x88B9, ReadWrite = 0x88BA }
 public enum FramebufferTarget { ReadFramebuffer = 0x8CA8, DrawFramebuffer = 0x8CA9, Framebuffer = 0x8D40 }
 public enum FramebufferAttachment { ColorAttachment0 = 0x8CE0, ColorAttachment1 = 0x8CE1, ColorAttachment2 = 0x8CE2, ColorAttachment3 = 0x8CE3, DepthAttachment = 0x8D00 }
 public enum DrawBuffersEnum { ColorAttachment0 = 0x8CE0, ColorAttachment1 = 0x8CE1, ColorAttachment2 = 0x8CE2, ColorAttachment3 = 0x8CE3 }
-public enum DrawBufferMode { None = 0, ColorAttachment0 = 0x8CE0 }
-public enum ReadBufferMode { None = 0, ColorAttachment0 = 0x8CE0 }
 public enum FramebufferErrorCode { FramebufferComplete = 0x8CD5 }
 public enum DebugSourceExternal { DebugSourceThirdParty = 0x8249, DebugSourceApplication = 0x824A }
 [Flags] public enum ClearBufferMask { DepthBufferBit = 0x0100, ColorBufferBit = 0x4000 }
 public enum ClearBuffer { Color = 0x1800, Depth = 0x1801 }
 public enum BlitFramebufferFilter { Nearest = 0x2600, Linear = 0x2601 }
 public enum PrimitiveType { Points = 0, Triangles = 4 }
-public enum DrawElementsType { UnsignedInt = 0x1405 }
 public enum CullFaceMode { Front = 0x0404, Back = 0x0405 }
 public enum TextureUnit { Texture0 = 0x84C0, Texture1 = 0x84C1, Texture10 = 0x84CA, Texture11 = 0x84CB, Texture12 = 0x84CC }
 [Flags] public enum MemoryBarrierFlags { ShaderImageAccessBarrierBit = 0x20, CommandBarrierBit = 0x40, BufferUpdateBarrierBit = 0x200, AtomicCounterBarrierBit = 0x1000, ShaderStorageBarrierBit = 0x2000 }
@@ -45,6 +40,3 @@ public enum SyncCondition { SyncGpuCommandsComplete = 0x9117 }
 public enum WaitSyncFlags { None = 0 }
 [Flags] public enum ClientWaitSyncFlags { None = 0, SyncFlushCommandsBit = 1 }
 public enum WaitSyncStatus { AlreadySignaled = 0x911A, TimeoutExpired = 0x911B, ConditionSatisfied = 0x911C, WaitFailed = 0x911D }
-public enum SyncParameterName { SyncStatus = 0x9114 }
-public enum StringName { Vendor = 0x1F00, Renderer = 0x1F01, Version = 0x1F02, ShadingLanguageVersion = 0x8B8C }
-public enum ErrorCode { NoError = 0 }

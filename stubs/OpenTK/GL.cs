@@ -11,15 +11,6 @@ public static partial class GL
 		public static FramebufferErrorCode CheckFramebufferStatus(FramebufferTarget target) => FramebufferErrorCode.FramebufferComplete;
 	}
 
-	public static ErrorCode GetError() => ErrorCode.NoError;
-
-	public static string GetString(StringName name) => name switch
-	{
-		StringName.ShadingLanguageVersion => "4.60 stand-in",
-		StringName.Version => "4.6.0 stand-in",
-		_ => "stand-in"
-	};
-
 	#region Buffers
 	public static void CreateBuffers(int n, out int buffers) => buffers = GenBuffer();
 
@@ -28,7 +19,7 @@ public static partial class GL
 		for (int i = 0; i < n; i++) buffers[i] = GenBuffer();
 	}
 
-	public static int GenBuffer()
+	static int GenBuffer()
 	{
 		lock (D.Gate)
 		{
@@ -39,8 +30,6 @@ public static partial class GL
 	}
 
 	public static void NamedBufferStorage(int buffer, int size, IntPtr data, BufferStorageFlags flags) => Allocate(buffer, size, data);
-
-	public static void NamedBufferData(int buffer, int size, IntPtr data, BufferUsageHint usage) => Allocate(buffer, size, data);
 
 	static void Allocate(int buffer, int size, IntPtr data)
 	{
@@ -64,11 +53,6 @@ public static partial class GL
 	public static void GetNamedBufferSubData<T>(int buffer, IntPtr offset, int size, T[] data) where T : struct
 	{
 		lock (D.Gate) D.Buffers[buffer].AsSpan((int)offset, size).CopyTo(MemoryMarshal.AsBytes(data.AsSpan()));
-	}
-
-	public static void CopyNamedBufferSubData(int readBuffer, int writeBuffer, IntPtr readOffset, IntPtr writeOffset, int size)
-	{
-		lock (D.Gate) D.Buffers[readBuffer].AsSpan((int)readOffset, size).CopyTo(D.Buffers[writeBuffer].AsSpan((int)writeOffset));
 	}
 
 	// data is one element of the internal format, repeated over the whole buffer; none clears to zero.
@@ -112,8 +96,6 @@ public static partial class GL
 	}
 
 	public static void AttachShader(int program, int shader) => D.Programs[program].Add(shader);
-
-	public static void DetachShader(int program, int shader) => D.Programs[program].Remove(shader);
 
 	// No vertex input is read, so attribute locations are not kept.
 	public static void BindAttribLocation(int program, int index, string name) { }
@@ -193,11 +175,6 @@ public static partial class GL
 		if (D.Textures.TryGetValue(texture, out GLTexture t)) t.Target = target;
 	}
 
-	public static void BindTextureUnit(int unit, int texture)
-	{
-		if (D.Textures.TryGetValue(texture, out GLTexture t)) D.BoundTextures[(unit, t.Target)] = texture;
-	}
-
 	static GLTexture Bound(TextureTarget target) => D.Textures[D.BoundTextures[(D.ActiveUnit, target)]];
 
 	static void Define(GLTexture t, int level, int levels, int format, int width, int height, int depth)
@@ -213,9 +190,6 @@ public static partial class GL
 	public static void TexImage2D(TextureTarget target, int level, PixelInternalFormat internalformat, int width, int height, int border, PixelFormat format, PixelType type, IntPtr pixels) =>
 		Define(Bound(target), level, level + 1, (int)internalformat, width, height, 1);
 
-	public static void TexImage3D(TextureTarget target, int level, PixelInternalFormat internalformat, int width, int height, int depth, int border, PixelFormat format, PixelType type, IntPtr pixels) =>
-		Define(Bound(target), level, level + 1, (int)internalformat, width, height, depth);
-
 	public static void TexStorage2D(TextureTarget2d target, int levels, SizedInternalFormat internalformat, int width, int height) =>
 		Define(Bound((TextureTarget)target), 0, levels, (int)internalformat, width, height, 1);
 
@@ -226,8 +200,6 @@ public static partial class GL
 	public static void TexSubImage2D(TextureTarget target, int level, int xoffset, int yoffset, int width, int height, PixelFormat format, PixelType type, IntPtr pixels) { }
 
 	public static void GenerateTextureMipmap(int texture) => Mipmaps(D.Textures[texture]);
-
-	public static void GenerateMipmap(GenerateMipmapTarget target) => Mipmaps(Bound((TextureTarget)target));
 
 	static void Mipmaps(GLTexture t) => t.Levels = 1 + Math.ILogB(Math.Max(1, Math.Max(t.Width, t.Height)));
 
@@ -269,8 +241,6 @@ public static partial class GL
 
 	// Nothing is drawn, so which attachments a draw would write to is not kept.
 	public static void DrawBuffers(int n, DrawBuffersEnum[] bufs) { }
-	public static void DrawBuffer(DrawBufferMode buf) { }
-	public static void ReadBuffer(ReadBufferMode src) { }
 
 	public static void BlitFramebuffer(int srcX0, int srcY0, int srcX1, int srcY1, int dstX0, int dstY0, int dstX1, int dstY1, ClearBufferMask mask, BlitFramebufferFilter filter) =>
 		D.Record(nameof(BlitFramebuffer), D.ReadFramebuffer, srcX0, srcY0, srcX1, srcY1, dstX0, dstY0, dstX1, dstY1, mask, filter);
@@ -342,12 +312,6 @@ public static partial class GL
 
 	public static void DrawArrays(PrimitiveType mode, int first, int count) => D.Record(nameof(DrawArrays), mode, first, count);
 
-	public static void DrawArraysInstanced(PrimitiveType mode, int first, int count, int instancecount) => D.Record(nameof(DrawArraysInstanced), mode, first, count, instancecount);
-
-	public static void DrawElements(PrimitiveType mode, int count, DrawElementsType type, IntPtr indices) => D.Record(nameof(DrawElements), mode, count, type, indices);
-
-	public static void DrawArraysIndirect(PrimitiveType mode, IntPtr indirect) => D.Record(nameof(DrawArraysIndirect), mode, indirect);
-
 	public static void MultiDrawArraysIndirectCount(PrimitiveType mode, IntPtr indirect, IntPtr drawcount, int maxdrawcount, int stride) =>
 		D.Record(nameof(MultiDrawArraysIndirectCount), mode, indirect, drawcount, maxdrawcount, stride);
 
@@ -377,11 +341,5 @@ public static partial class GL
 
 	public static WaitSyncStatus ClientWaitSync(IntPtr sync, ClientWaitSyncFlags flags, long timeout) =>
 		IsSync(sync) ? WaitSyncStatus.AlreadySignaled : WaitSyncStatus.WaitFailed;
-
-	public static void GetSync(IntPtr sync, SyncParameterName pname, int bufSize, out int length, int[] values)
-	{
-		values[0] = (int)All.Signaled;
-		length = 1;
-	}
 	#endregion
 }
