@@ -73,4 +73,21 @@ public class RenderHorizonTests
         Assert.NotNull(GLDevice.GetUniform(draw, "mvpMatrix"));
         Assert.Empty(TestHost.Errors(game));
     }
+
+    [Fact]
+    public void HorizonOffInTheConfigFileAtStartStillDisposesCleanly()
+    {
+        var dataPath = Directory.CreateTempSubdirectory("vsclient").FullName;
+        Directory.CreateDirectory(Path.Combine(dataPath, "ModConfig"));
+        File.WriteAllText(Path.Combine(dataPath, "ModConfig", "renrilia.json"), "{ \"RenderHorizonEnabled\": false }");
+        var game = TestHost.Start(dataPath);
+        game.SetBlock(0, 0, 0, 1);
+        game.TesselateChunks();
+        for (int frame = 0; frame < 3; frame++) game.RenderFrame(0.016f);
+
+        game.Dispose();
+        lock (game.Logger.Entries)
+            Assert.Equal(4, game.Logger.Entries.Count(e => e.Message.EndsWith("threads completed gracefully.")));
+        Assert.Empty(TestHost.Errors(game));
+    }
 }

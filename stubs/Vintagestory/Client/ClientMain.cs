@@ -190,7 +190,7 @@ public class ClientCoreAPI(ClientMain game) : ICoreClientAPI, IClientEventAPI, I
         GL.DrawArrays(PrimitiveType.Triangles, 0, mesh.VerticesCount);
     }
 
-    public void DeleteMesh(MeshRef mesh) => GL.DeleteBuffers(1, [mesh.VboId]);
+    public void DeleteMesh(MeshRef mesh) { if (mesh != null) GL.DeleteBuffers(1, [mesh.VboId]); }
 
     // Mod loader
     public T GetModSystem<T>(bool withInheritance = true) where T : ModSystem =>
