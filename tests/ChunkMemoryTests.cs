@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Runtime.InteropServices;
 using OpenTK.Graphics.OpenGL;
 using RenriLia.RenriLia;
@@ -58,6 +59,8 @@ public class ChunkMemoryTests
         var (row, record) = Loaded(game, 96, 64, 96);
         Assert.Equal((96, 64, 96, 15, 3u), (record.OriginX, record.OriginY, record.OriginZ, record.RegisteredEffects, record.Level));
         Assert.Equal(RowVoxels(32), BrickVoxels(record).Order());
+        // Level 0 counts its one root entry, though block 0 is empty.
+        Assert.Equal(1, row.LODCount[0]);
 
         // Feedback that region 0 wants level 5 (as the culling pass writes it) loads the row's 32 blocks in place of its cells.
         lock (GLDevice.Gate) MemoryMarshal.Cast<byte, uint>(GLDevice.Buffers[Manager.FeedbackBuffer].AsSpan())[(int)row.ChunkPoolIndex] = 5;
@@ -82,22 +85,49 @@ public class ChunkMemoryTests
         RenriLiaModSystem.Instance.ModSettings.TerrainShadowTransparent = false;
         RockRow(game);
         game.SetBlock(96 + 20, 64 + 20, 96 + 20, Glass);
+        // Block 0, a rock showing all six faces, shares the row's first cell at every level.
+        game.SetBlock(96, 64, 96, Rock);
         game.TesselateChunks();
         var chunk = Loaded(game, 96, 64, 96).Chunk;
 
-        // Every level holds the row's cells and the glass cell, but the glass is no voxel of level 5;
-        // level 0 counts only when block 0 is visible.
-        Assert.Equal([0, 3, 5, 9, 17, 32], chunk.LODCount);
+        // Every level holds the row's cells and block 0's faces without its block bit; the glass is
+        // in none, as transparent blocks are left out.
+        Assert.Equal([1, 2, 4, 8, 16, 33], chunk.LODCount);
         Assert.Equal([63], chunk.LODData[0]);
         for (int level = 1; level < 5; level++)
         {
             int size = 32 >> level;
-            var expected = Enumerable.Range(0, 32 / size).ToDictionary(cell => (uint)(cell * size), cell => (byte)(53 | (cell == 0 ? 8 : 0) | (cell == 32 / size - 1 ? 2 : 0)));
-            uint glassCorner = (uint)(20 / size * size);
-            expected[glassCorner * (1 + 32 + 1024)] = 63;
+            var expected = Enumerable.Range(0, 32 / size).ToDictionary(cell => (uint)(cell * size), cell => (byte)(cell == 0 ? 63 : 53 | (cell == 32 / size - 1 ? 2 : 0)));
             Assert.Equal(expected, Enumerable.Range(0, chunk.LODData[level].Length).Where(i => chunk.LODData[level][i] != 0)
                 .ToDictionary(i => Manager.OctToBlock[i], i => chunk.LODData[level][i]));
         }
+    }
+
+    [Fact]
+    public void ALoadRequestMeetingARunningOneOfItsChunkIsDroppedOnlyAsADuplicate()
+    {
+        using var game = TestHost.Start();
+        string LoaderStats() => ((LoadingProcessor)typeof(ChunkMemoryManager).GetField("_loader", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Manager)).GetStatsString();
+        // With no bricks free, the row's first level stays loading.
+        int held = 0;
+        while (Manager.BrickPoolSemaphore.Wait(0)) held++;
+        RockRow(game);
+        game.TesselateChunks();
+        Until(game, () => LoaderStats().Contains("InFlight 1 "));
+        var row = Manager.ChunkPool.First(c => c != null);
+
+        // Feedback asks for that level again, then for level 5.
+        foreach (uint level in (uint[])[3, 5])
+        {
+            lock (GLDevice.Gate) MemoryMarshal.Cast<byte, uint>(GLDevice.Buffers[Manager.FeedbackBuffer].AsSpan())[(int)row.ChunkPoolIndex] = level;
+            Manager.DispatchProcessing(Manager.FeedbackRegions[0]);
+            game.RenderFrame(0.016f);
+        }
+        Manager.BrickPoolSemaphore.Release(held);
+        Until(game, () => Record(row.ChunkPoolIndex).Level == 5);
+        Assert.Equal(32u, Record(row.ChunkPoolIndex).VoxelCount);
+        // The repeated request gave back its worker slot.
+        Until(game, () => LoaderStats().Contains("Processing throttle 4 "));
     }
 
     [Fact]

@@ -101,13 +101,17 @@ namespace RenriLia.VoxelSpriteRenderer
             {
                 var inflightID = inflight.ProcessID;
                 // An equal process id is treated as a duplicate of the running request and
-                // dropped; a different id waits for the running one, then runs again.
+                // dropped, giving back its throttle slot; a different id waits for the running one,
+                // then runs again under its own id.
                 if (inflightID != processID)
                 {
                     await inflight.TCS.Task;
-                    _ = Task.Run(()=>EnqueueAsync(item,itemHash,inflightID,ct), ct)!;
+                    _ = Task.Run(()=>EnqueueAsync(item,itemHash,processID,ct), ct)!;
                 }
+                else _processingThrottle.Release();
             }
+            // The running one ended in between: the item tries again with the slot it holds.
+            else await EnqueueAsync(item, itemHash, processID, ct);
         }
 
         protected abstract Task ProcessItemAsync(T item, CancellationToken ct);

@@ -53,10 +53,10 @@ internal class IntakeProcessor : ChunkAsyncProcessor<ChunkIntakeData>
                 throw new InvalidOperationException("[ChunkIntake] Semaphore out of alignment with chunk pool");
 
             PoolChunk? chunk = ProcessChunkData(data);
-            ct.ThrowIfCancellationRequested();
 
-            // A chunk with no visible faces at any level gives its slot back and is never pooled.
-            if (chunk == null)
+            // A chunk with no visible faces at any level, or one cancelled meanwhile, gives its
+            // slot back and is never pooled.
+            if (chunk == null || ct.IsCancellationRequested)
             {
                 _memoryManager.ReleaseChunkPoolIndex(poolIndex);
                 return;
@@ -96,9 +96,9 @@ internal class IntakeProcessor : ChunkAsyncProcessor<ChunkIntakeData>
             uint blockIndex = _memoryManager.OctToBlock[i];
             byte vis = data.Visibility[blockIndex];
             // The top bit of the visibility byte marks a block, so vis / 128 is nonzero only when
-            // it is set.
+            // it is set. Faces of an entry that is no block enter no level.
             bool hasBlock = IncludeTransparent || vis / 128 > 0;
-            vis &= FaceVisibilityMask;
+            vis &= hasBlock ? FaceVisibilityMask : (byte)0;
 
             if (hasBlock && vis > 0)
             {
@@ -120,8 +120,9 @@ internal class IntakeProcessor : ChunkAsyncProcessor<ChunkIntakeData>
         }
 
         // Index 0 is folded into every level from the finest up to the root, counting each
-        // nonempty entry.
-        ChunkSummaries[4][0] |= data.Visibility[0];
+        // nonempty entry; its block bit and faces are read as in the loop.
+        byte vis0 = (byte)(IncludeTransparent || data.Visibility[0] / 128 > 0 ? data.Visibility[0] & FaceVisibilityMask : 0);
+        ChunkSummaries[4][0] |= vis0;
         for (int i = 4; i > 0; i--)
         {
             ChunkSummaries[i - 1][0] |= ChunkSummaries[i][0];
@@ -129,14 +130,14 @@ internal class IntakeProcessor : ChunkAsyncProcessor<ChunkIntakeData>
                 LODCount[i]++;
         }
 
-        ChunkSummaries[0][0] |= data.Visibility[0];
-        // The root count is set outright, based only on whether block 0 is visible.
-        LODCount[0] = data.Visibility[0] > 0 ? 1 : 0;
+        ChunkSummaries[0][0] |= vis0;
+        // The root is the one entry of level 0, nonempty whenever any level is.
+        LODCount[0] = ChunkSummaries[0][0] > 0 ? 1 : 0;
 
-        if (data.Visibility[0] > 0)
+        if (vis0 > 0)
         {
             voxelOccupancy[0] = true;
-            voxels.Add(data.Visibility[0]);
+            voxels.Add(vis0);
         }
 
         // The finest level counts the voxels themselves, not summary entries.

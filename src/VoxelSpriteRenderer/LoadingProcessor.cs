@@ -16,7 +16,8 @@ internal class LoadingProcessor : ChunkAsyncProcessor<ChunkLoadingData>
 {
     protected override string ProcessName => "ChunkLoading";
     protected override int GetItemHash(ChunkLoadingData item) => item.Chunk.ChunkHash;
-    protected override int GetItemProcessId(ChunkLoadingData item) => (int)BaseProcessType.RenderingUpdate;
+    // A request for another level waits for the running load, one for the same level is dropped.
+    protected override int GetItemProcessId(ChunkLoadingData item) => item.LoadState;
 
     private readonly ChunkMemoryManager _memoryManager;
     private readonly SemaphoreSlim _brickPoolSemaphore;

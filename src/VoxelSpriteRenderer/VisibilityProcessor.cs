@@ -132,11 +132,14 @@ internal class VisibilityProcessor : ChunkAsyncProcessor<ChunkVisibilityData>
 
 
     /// <summary>
-    /// Frees the throttle before the base disposes.
+    /// Frees the throttle after the base disposes, once the load waits (each ends within its
+    /// 500 ms) have given back their permits.
     /// </summary>
     protected override async ValueTask DisposeAsyncCore()
     {
-        _loadingThrottle.Dispose();
+        if (_disposed) return;
         await base.DisposeAsyncCore();
+        for (int i = 0; i < 4; i++) await _loadingThrottle.WaitAsync();
+        _loadingThrottle.Dispose();
     }
 }
