@@ -91,6 +91,10 @@ public class CloudShadowTests
         game.EntityPlayer.Pos.XYZ = new Vec3d(2025, 118.3, 1925);
         game.RenderFrame(0.016f);
         AssertVec([-20.8f, 30f, -19f], FogAndLight(game, "cloudspaceOrigin"));
+        // A teleport as far the other way recentres as well: the origin is back at minus half the map.
+        game.EntityPlayer.Pos.XYZ = new Vec3d(-2000, 118.3, -2000);
+        game.RenderFrame(0.016f);
+        AssertVec([-20.5f, 30f, -20.5f], FogAndLight(game, "cloudspaceOrigin"));
 
         settings.CloudShadowsEnabled = false;
         Assert.Equal(0, FogAndLight(game, "cloudshadowsEnabled"));

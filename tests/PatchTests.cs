@@ -1,6 +1,9 @@
 using RenriLia.Patches;
+using RenriLia.Programs;
+using RenriLia.RenriLia;
 using RenriLia.Utils;
 using Vintagestory.API.Client;
+using Vintagestory.API.Common;
 using Vintagestory.Client.NoObf;
 using Xunit;
 
@@ -58,5 +61,31 @@ public class PatchTests
 
         var missing = patch with { Watermark = "missing", Fetch = ["no such (name)"] };
         Assert.Throws<InvalidPatchException>(() => ShaderPatcher.ApplyShaderPatch(shader, missing));
+
+        // The terrain shadow offset uses the normal under the name the shader gives it.
+        var fragNormal = new Shader(EnumShaderType.VertexShader, "out vec3 worldPos;\nout vec3 fragNormal;\nvoid main() {\n    fragNormal = normalv.xyz;\n}\n", "fragnormal.vsh");
+        ShaderPatcher.ApplyShaderPatch(fragNormal, TerrainShadowPatches.s_fogandlight_vsh_terrainapply);
+        Assert.Contains("vec3 shadowOffset = fragNormal.xyz * normalOffsetScale;", fragNormal.Code);
+    }
+
+    [Fact]
+    public void ComputeShaderIncludeLinesExpandBareOrFollowedByAComment()
+    {
+        using var game = TestHost.Start();
+        var program = new ShaderProgramCompute();
+        string code = ShaderProgramCompute.HandleIncludes(program, "#version 430\n#include vsrchunks.glsl\n#include cloudshadowmip.glsl // mip layout\nvoid main() {}\n");
+        Assert.DoesNotContain("#include", code);
+        Assert.Equal(["vsrchunks.glsl", "cloudshadowmip.glsl"], program.includes);
+    }
+
+    [Fact]
+    public void TheLogInterceptorKeepsAMessageWithBracesAsItIs()
+    {
+        using var game = TestHost.Start();
+        var interceptor = RenriLiaModSystem.Instance.LogInterceptor;
+        // As a shader program arms it before compiling: the next error is kept.
+        interceptor.Activate(1, (int)EnumLogType.Error);
+        game.Logger.Error("0:12: 'main' : no matching overload { vec3 }");
+        Assert.Equal("0:12: 'main' : no matching overload { vec3 }", interceptor.LastLoggedMessage);
     }
 }

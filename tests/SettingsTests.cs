@@ -94,6 +94,27 @@ public class SettingsTests
             Assert.False(RenriLiaModSystem.Instance.ModSettings.WaterEffectsEnabled);
     }
 
+    [ImGuiFact]
+    public void EscapeLeavesTheWindowsWidgetsInsideIt()
+    {
+        using var game = TestHost.Start();
+        // Runs after the mod's window each frame: ImGui's fallback window holds whatever was drawn
+        // outside a window.
+        float outside = 0;
+        game.Api.ModLoader.GetModSystem<ImGuiModSystem>().Draw += _ =>
+        {
+            ImGui.Begin("Debug##Default");
+            outside = ImGui.GetCursorPosY() - ImGui.GetCursorStartPos().Y;
+            ImGui.End();
+            return CallbackGUIStatus.Closed;
+        };
+        Assert.True(game.PressKey(GlKeys.K));
+        game.RenderFrame(Dt);
+        game.PressKey(GlKeys.Escape);
+        game.RenderFrame(Dt);
+        Assert.Equal(0, outside);
+    }
+
     /// <summary>Without VSImGui the mod runs without its window, so this needs no native ImGui.</summary>
     static ClientMain StartWithoutWindow(string dataPath)
     {

@@ -1,7 +1,9 @@
+using FluffyClouds;
 using HarmonyLib;
 using RenriLia.RenriLia;
 using RenriLia.Utils;
 using Vintagestory.API.Client;
+using Vintagestory.API.Common;
 using Vintagestory.Client.NoObf;
 using Xunit;
 
@@ -42,6 +44,24 @@ public class StartTests
         game.RenderFrame(1 / 60f);
         game.RenderFrame(1 / 60f);
         Assert.Empty(TestHost.Errors(game));
+    }
+
+    [Fact]
+    public void BelowGL46TheModRunsWithoutTheMemoryManagerAndDisposes()
+    {
+        var game = new ClientMain();
+        ((ClientPlatformWindows)game.Platform).GLShaderVersion = "4.30 stand-in";
+        game.AddMod(new ModInfo { ModID = "fluffyclouds", Name = "FluffyClouds" }, typeof(FluffyCloudsModSystem).Assembly);
+        game.AddMod(AppContext.BaseDirectory);
+        game.Start();
+        game.LoadGameShaders();
+        Assert.Null(RenriLiaModSystem.Instance.MemoryManager);
+        game.SetBlock(0, 0, 0, 1);
+        game.TesselateChunks();
+        game.RenderFrame(1 / 60f);
+        game.Dispose();
+        Assert.Equal(["[RenriLia] The active OpenGL context is version 430 (4.30 stand-in), but version 460 is required for terrain shadows. Effect will not be loaded.\n"],
+            game.Logger.Entries.Where(e => e.Type is EnumLogType.Warning or EnumLogType.Error).Select(e => e.Message));
     }
 
     [Fact]

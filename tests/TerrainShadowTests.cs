@@ -79,6 +79,15 @@ public class TerrainShadowTests
         Assert.Equal(2, GLDevice.GetUniform(chunkopaque.ProgramId, "cascadeCount"));
         (culling, shadowmap) = (ProgramWith("#define VSR_TERRAINSHADOWS"), ProgramWith("uniform mat4 cascadeMatrixes[4];"));
 
+        // A window resize rebuilds the effects' buffers in place of the old ones; the programs keep
+        // the matrix UBO that the effect fills.
+        int buffers = GLDevice.Buffers.Count;
+        game.Resize(1600, 900);
+        for (int i = 0; i < 3; i++) game.RenderFrame(0.016f);
+        Assert.Equal(buffers, GLDevice.Buffers.Count);
+        ubo = (NamedUBO)game.ShaderPrograms["chunkopaque"].ubos["ShadowmapMatrixes"];
+        Assert.Equal(Mat4f.Mul(new float[16], CSMath.ClipToUV, ((float[])GLDevice.GetUniform(shadowmap, "cascadeMatrixes"))[..16]), MemoryMarshal.Cast<byte, float>(GLDevice.Buffers[ubo.Handle]).ToArray()[..16]);
+
         settings.TerrainShadowsEnabled = false;
         GLDevice.Calls.Clear();
         game.RenderFrame(0.016f);

@@ -106,5 +106,18 @@ public class WaterTests
         GLDevice.Calls.Clear();
         game.RenderFrame(0.016f);
         Assert.Equal(0, Draws(ProgramWith("uniform samplerCube skyCubeMap;")));
+
+        // Off, it stays off once a framebuffer rebuild's first-frame pass has run; turned on while
+        // that pass is pending, it draws only from the frame after the pass.
+        game.Resize(1600, 900);
+        for (int i = 0; i < 2; i++) game.RenderFrame(0.016f);
+        Assert.Equal(0, Draws(ProgramWith("uniform samplerCube skyCubeMap;")));
+        game.Resize(1280, 720);
+        settings.WaterEffectsEnabled = true;
+        GLDevice.Calls.Clear();
+        game.RenderFrame(0.016f);
+        Assert.Equal(0, Draws(ProgramWith("uniform samplerCube skyCubeMap;")));
+        game.RenderFrame(0.016f);
+        Assert.Equal(1, Draws(ProgramWith("uniform samplerCube skyCubeMap;")));
     }
 }

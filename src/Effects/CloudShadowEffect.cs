@@ -394,10 +394,9 @@ namespace RenriLia.Effects
             var windOffset = new Vec2d(_cloudmapRenderer.windOffsetX, _cloudmapRenderer.windOffsetZ) / (float)_cloudmapRenderer.CloudTileSize;
             var centerDelta = (center - _prevCenter);
 
-            // A center jump of more than 10 tiles in the positive direction, as after a teleport,
-            // resets every accumulated offset and forces a redraw instead of adding the jump on.
-            // Only positive deltas are checked here; negative jumps go through the else branch.
-            if (centerDelta.X > 10 || centerDelta.Y > 10)
+            // A center jump of more than 10 tiles in either direction, as after a teleport, resets
+            // every accumulated offset and forces a redraw instead of adding the jump on.
+            if (Math.Abs(centerDelta.X) > 10 || Math.Abs(centerDelta.Y) > 10)
             {
                 // The origin restarts at minus half the map length, so at size 64 X and Z become
                 // -32.

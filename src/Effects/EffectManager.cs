@@ -69,7 +69,7 @@ namespace RenriLia.Effects {
         }
         protected virtual void ClearExternalReferences() { }
         internal virtual void OnFirstFrameRendered() {
-            _enabled = true;
+            SetEnabled();
         }
         public abstract bool SetupShaders();
         protected virtual bool OnReloadShaders() {
@@ -91,7 +91,10 @@ namespace RenriLia.Effects {
                 LoadOnEnabled = false;
             }
         }
-        protected void OnEnabledChanged(bool e) => SetEnabled();
+        // While a first-frame pass is pending the effect stays off; that pass reads the settings.
+        protected void OnEnabledChanged(bool e) {
+            if (!_effectInitializer.Registered) SetEnabled();
+        }
         protected abstract bool GetEnabled();
         protected abstract void SubscribeToEnabled();
         /// <summary>
@@ -177,8 +180,8 @@ namespace RenriLia.Effects {
             _framebuffers = new FrameBufferRef[_framebuffers.Length];
         }
         /// <summary>
-        /// Textures, framebuffers and unmanaged resources are released on both the Dispose and
-        /// finalizer paths; event unsubscription and managed cleanup run only from Dispose.
+        /// Everything is released only from Dispose: the finalizer thread has no GL context, so
+        /// there the GL objects are left to the context's end.
         /// </summary>
         protected virtual void Dispose(bool disposing) {
             if (_disposed) return;
@@ -188,11 +191,11 @@ namespace RenriLia.Effects {
                 _mod.CApi.Event.ReloadShader -= OnReloadShaders;
                 _effectInitializer.Dispose();
                 DisposeManaged();
-            }
 
-            DisposeOwnedTextures();
-            DisposeOwnedFramebuffers();
-            DisposeUnmanaged();
+                DisposeOwnedTextures();
+                DisposeOwnedFramebuffers();
+                DisposeUnmanaged();
+            }
 
             _disposed = true;
         }

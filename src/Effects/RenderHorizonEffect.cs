@@ -95,12 +95,13 @@ namespace RenriLia.Effects
         /// <summary>
         /// Builds the three GPU buffers again on every rebuild. Commands and chunk data each hold
         /// 20000 entries, the most that one draw call can read; the count buffer is a single 32-bit
-        /// counter.
+        /// counter. The buffers of the previous build are freed first.
         /// </summary>
         protected override void SetupFramebuffers() {
             try {
                 DisposeOwnedFramebuffers();
                 _screenSize = RenriLiaModSystem.Instance.FetchScreenSize();
+                GL.DeleteBuffers(3, [_horizonCommandBuffer, _horizonChunkUniformSSBO, _horizonAtomicCountBuffer]);
                 int[] buffers = new int[3];
                 GL.CreateBuffers(3, buffers);
                 _horizonCommandBuffer = buffers[0];

@@ -148,7 +148,8 @@ namespace RenriLia.Effects
                 _screenSize = RenriLia.RenriLiaModSystem.Instance.FetchScreenSize();
 
                 // The four buffers are created in one call; their order here must match the array
-                // handed to DeleteBuffers on dispose.
+                // handed to DeleteBuffers on dispose, and here on a rebuild.
+                DeleteBuffers(4, [_shadowmapNearCommandBuffer, _shadowmapFarCommandBuffer, _shadowmapChunkUniformSSBO, _shadowmapAtomicCountBuffer]);
                 int[] _cmdBuffers = new int[4];
                 GL.CreateBuffers(4, _cmdBuffers);
                 _shadowmapNearCommandBuffer = _cmdBuffers[0];
@@ -163,7 +164,8 @@ namespace RenriLia.Effects
                 // Zeroed after each shadow draw, so the compute pass starts counting from zero
                 // every frame.
                 GL.NamedBufferStorage(_shadowmapAtomicCountBuffer, 2 * sizeof(uint), IntPtr.Zero, 0);
-                _shadowmapMatrixUBO = NamedUBO.CreateWIthType<float>(1, "ShadowmapMatrixes", 4, 16);
+                // Kept over a rebuild: the loaded programs hold it, and its size is not the screen's.
+                _shadowmapMatrixUBO ??= NamedUBO.CreateWIthType<float>(1, "ShadowmapMatrixes", 4, 16);
 
                 // The old texture is deleted first because TexStorage3D cannot resize immutable
                 // storage.

@@ -31,11 +31,11 @@ internal static class CelestialObjectPatches
 
     /// <summary>
     /// For the skybox, fragments with alpha ≤ 0.33 and glow red ≤ 0.15 are discarded. The alpha of
-    /// what remains is taken from texColor.r.
+    /// what remains is taken from texColor.r. Underwater effects apply to the normal draw only.
     /// </summary>
     internal static ShaderPatch s_celestialobject_fsh_output = new(
         "celestialobject_fsh_output",
         EnumShaderType.FragmentShader,
         @"float murkiness=getSkyMurkiness\(\);[\r\n\s]+outColor\.rgb = applyUnderwaterEffects\(outColor\.rgb, murkiness\);[\r\n\s]+",
-        "    #if CS_SKYBOX_ENABLED > 0\r\n    if(outputToSkybox > 0 && outColor.a <= 0.33 && outGlow.r <= 0.15) discard;\r\n    outColor.a = outputToSkybox > 0? texColor.r : outColor.a;\r\n    #else\r\n    REPLACEWITHMATCHED\r\n    #endif\r\n", true);
+        "    #if CS_SKYBOX_ENABLED > 0\r\n    if(outputToSkybox > 0 && outColor.a <= 0.33 && outGlow.r <= 0.15) discard;\r\n    outColor.a = outputToSkybox > 0? texColor.r : outColor.a;\r\n    vec3 skyboxColor = outColor.rgb;\r\n    REPLACEWITHMATCHED    if(outputToSkybox > 0) outColor.rgb = skyboxColor;\r\n    #else\r\n    REPLACEWITHMATCHED\r\n    #endif\r\n", true);
 }

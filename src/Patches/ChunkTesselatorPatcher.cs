@@ -87,8 +87,9 @@ class ChunkTesselatorPatcher {
   public static void OnCalculateVisibleFaces(ChunkTesselator __instance, bool skipChunkCenter, int baseX, int baseY, int baseZ, bool __result) {
     if (__result && !skipChunkCenter) {
       // Copied with ToArray because the tesselator reuses its buffer for the next chunk. Skipped
-      // when tesselation failed or the chunk center was skipped.
-      RenriLiaModSystem.Instance.MemoryManager.AddChunkFromVisibilityData(
+      // when tesselation failed or the chunk center was skipped, and below GL 4.6, where there is
+      // no memory manager.
+      RenriLiaModSystem.Instance.MemoryManager?.AddChunkFromVisibilityData(
 	((byte[])VisibilityArrayFieldInfo.GetValue(__instance)).ToArray(),
 	skipChunkCenter,
 	new BlockPos(baseX, baseY, baseZ)

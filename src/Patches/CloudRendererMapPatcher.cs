@@ -64,6 +64,7 @@ class CloudRendererMapPatcher {
 	// Cloned so the injected store targets the same argument slot as the original.
 	yield return instruction.Clone(); // Starg_S
 	found = true;
+	atNextSTARGS = false;
       }
       
       if (instruction.Calls(s_SpeedOfTimeGetter)) {

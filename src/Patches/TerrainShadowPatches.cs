@@ -77,7 +77,7 @@ internal static class TerrainShadowPatches
             terrainShadowPos = (terrainShadowMatrixes[terrainShadowIdx] * vec4(FETCHREPLACE0.xyz, 1));
 
             normalOffsetScale *= shadowNormalOffsets[terrainShadowIdx];
-            vec3 shadowOffset = normal.xyz * normalOffsetScale;
+            vec3 shadowOffset = FETCHREPLACE1.xyz * normalOffsetScale;
             vec2 offsetShadowPos = (terrainShadowMatrixes[terrainShadowIdx] * vec4(FETCHREPLACE0.xyz + shadowOffset, 1)).xy;
 
             terrainShadowPos.xy = offsetShadowPos;

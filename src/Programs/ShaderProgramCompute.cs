@@ -140,10 +140,10 @@ namespace RenriLia.Programs
 		}
 
 		/// <summary>
-		/// Matches only lines with whitespace plus at least one more character after the file name,
-		/// such as a trailing comment. A bare "#include name.ext" at line end does not match.
+		/// Matches a bare "#include name.ext" line as well as one with a space or tab and more text
+		/// after the file name, such as a trailing comment, and never reaches into the next line.
 		/// </summary>
-		[GeneratedRegex("^#include\\s+([\\w\\d]+\\.[\\w]+)\\s.+\\r?$", RegexOptions.Multiline)]
+		[GeneratedRegex("^#include\\s+([\\w\\d]+\\.[\\w]+)([ \\t].*)?\\r?$", RegexOptions.Multiline)]
 		private static partial Regex MatchIncludeLine();
 
 		public bool CreateShaderProgram(ShaderProgramCompute program)

@@ -132,6 +132,7 @@ namespace RenriLia.Programs
 			set
 			{
 				if (_cloudShadowMax == value) return;
+				QueueUniformFloat("cloudShadowMax", value);
 				_cloudShadowMax = value;
 			}
 		}

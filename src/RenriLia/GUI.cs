@@ -61,7 +61,6 @@ namespace RenriLia.RenriLia
             ImGui.Begin($"RenriLia Settings", ref windowopen);
             if (ImGui.IsKeyPressed(ImGuiKey.Escape) && ImGui.IsWindowFocused())
             {
-                ImGui.End();
                 windowopen = false;
             }
             if (ImGui.BeginTabBar("Effect Settings"))
@@ -82,9 +81,9 @@ namespace RenriLia.RenriLia
                     // 0.3 shows as 30.
                     int reflectionStrength = (int)(100f * _mod.ModSettings.reflectionStrength);
                     ImGui.SliderInt("##reflectionStrength", ref reflectionStrength, 0, 100, "%d%%");
-                    // Written back only on change, so values between whole percents are not
-                    // rounded away until the slider moves.
-                    if (reflectionStrength / 100f != _mod.ModSettings.reflectionStrength)
+                    // Written back only when the slider moved, so values between whole percents are
+                    // not rounded away until then.
+                    if (reflectionStrength != (int)(100f * _mod.ModSettings.reflectionStrength))
                     {
                         _mod.ModSettings.reflectionStrength = reflectionStrength / 100f;
                     }
@@ -214,7 +213,7 @@ namespace RenriLia.RenriLia
                     ItemTooltip("How dark the cloud shadows can get, from 0 (no shadows) to 1 (complete darkness). Default 40%%.");
                     int cloudShadowMax = (int)(100f * _mod.ModSettings.CloudShadowMax);
                     ImGui.SliderInt("##Cloud Shadow Max Darkness", ref cloudShadowMax, 0, 100, "%d%%");
-                    if (cloudShadowMax/100f != _mod.ModSettings.CloudShadowMax)
+                    if (cloudShadowMax != (int)(100f * _mod.ModSettings.CloudShadowMax))
                     {
                         _mod.ModSettings.CloudShadowMax = cloudShadowMax/100f;
                     }
@@ -232,7 +231,7 @@ namespace RenriLia.RenriLia
                     ItemTooltip("How dark the terrain shadows can get, from 0 (no shadows) to 1 (complete darkness). Default 40%%.");
                     int terrainShadowMax = (int)(100f * _mod.ModSettings.TerrainShadowMax);
                     ImGui.SliderInt("##Terrain Shadow Max Darkness", ref terrainShadowMax, 0, 100, "%d%%");
-                    if (terrainShadowMax/100f != _mod.ModSettings.TerrainShadowMax)
+                    if (terrainShadowMax != (int)(100f * _mod.ModSettings.TerrainShadowMax))
                     {
                         _mod.ModSettings.TerrainShadowMax = terrainShadowMax/100f;
                     }

@@ -237,7 +237,7 @@ namespace RenriLia.RenriLia
             _cloudShadowEffect?.Dispose();
             _terrainShadowEffect?.Dispose();
             _renderHorizonEffect?.Dispose();
-            MemoryManager.Dispose();
+            MemoryManager?.Dispose();
             base.Dispose();
             _disposed = true;
         }

@@ -37,9 +37,8 @@ public class LogInterceptor(ILogger l)
 		LogCount++;
 		if (_targetType is not null && _targetType != (int)logType) return;
 		LastLoggedType = logType;
-		// The message is formatted with its args, so braces in a message without args must be
-		// escaped or Format throws.
-		LastLoggedMessage = string.Format(message, args);
+		// Only a message with args is a format string; one without is taken as it is, braces too.
+		LastLoggedMessage = args.Length > 0 ? string.Format(message, args) : message;
 
 		if (_deactivateAfter is not null)
 		{

@@ -90,7 +90,9 @@ namespace Vintagestory.Client.NoObf
         /// <summary>Indexed by EnumFrameBuffer, each the size of the window.</summary>
         public List<FrameBufferRef> FrameBuffers { get; } = [];
 
-        public override string GetGLShaderVersionString() => "4.60 stand-in";
+        /// <summary>The context's shading language version, as the driver words it.</summary>
+        public string GLShaderVersion { get; set; } = "4.60 stand-in";
+        public override string GetGLShaderVersionString() => GLShaderVersion;
 
         public void RebuildFrameBuffers()
         {
