@@ -238,9 +238,9 @@ internal class ChunkMemoryManager(ClientMain game, RenriLiaModSystem mod) : IDis
         GL.NamedBufferSubData(ChunkPoolBuffer, (IntPtr)(slot * RecordBytes), RecordBytes, pin.Pointer);
     });
 
-    void FreeBricks(ushort[] bricks)
+    internal void FreeBricks(ushort[] bricks)
     {
-        foreach (ushort brick in bricks) _freeBricks.Push(brick);
+        lock (_poolLock) foreach (ushort brick in bricks) _freeBricks.Push(brick);
         if (bricks.Length > 0) BrickPoolSemaphore.Release(bricks.Length);
     }
 

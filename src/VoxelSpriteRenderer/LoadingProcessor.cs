@@ -46,45 +46,56 @@ internal class LoadingProcessor : ChunkAsyncProcessor<ChunkLoadingData>
         int brickCount = Math.Min(4, (voxelsToLoad + 1024 - 1) / 1024);
         ushort[] brickIndices = new ushort[brickCount];
 
-        for (int i = 0; i < brickCount; i++)
+        int reserved = 0;
+        try
         {
-            // One semaphore permit is held per brick, so the brick pool can never be reserved past
-            // its size.
-            await _brickPoolSemaphore.WaitAsync(ct);
-            if (_brickPoolSemaphore.CurrentCount == 0) RenriLiaModSystem.Instance.Log(EnumLogType.Warning, "Brick pool semaphore saturated");
-            if (!_memoryManager.ReserveBrickIndex(out ushort index))
-                throw new InvalidOperationException("[ChunkLoading] Semaphore out of alignment with brick pool");
-            brickIndices[i] = index;
-        }
-
-        List<uint> packedVoxels = [];
-        int faceVisibilityIdx = 1;
-
-        // The finest level stores face bytes in intake order, from index 32767 down, so reading
-        // them from the end lines them up with the occupancy bits scanned upward.
-        if (data.LoadState == 5)
-        {
-            for (int i = 0; faceVisibilityIdx <= voxelsToLoad && i < data.Chunk.LOD5Occupancy.Length; i++)
-                if (data.Chunk.LOD5Occupancy[i]) packedVoxels.Add(_memoryManager.OctToBlock[i] + ((uint)data.Chunk.LOD5FaceVisibility[^faceVisibilityIdx++] << 26));
-        }
-        else
-        {
-            for (int i = 0; i < data.Chunk.LODData[data.LoadState].Length; i++)
+            for (int i = 0; i < brickCount; i++)
             {
-                uint vis = data.Chunk.LODData[data.LoadState][i];
-                if (vis == 0) continue;
-                // The packed value is the block index in the low bits and the face flags shifted
-                // into bits 26 and up.
-                packedVoxels.Add(_memoryManager.OctToBlock[i] + (vis << 26));
+                // One semaphore permit is held per brick, so the brick pool can never be reserved past
+                // its size.
+                await _brickPoolSemaphore.WaitAsync(ct);
+                if (_brickPoolSemaphore.CurrentCount == 0) RenriLiaModSystem.Instance.Log(EnumLogType.Warning, "Brick pool semaphore saturated");
+                if (!_memoryManager.ReserveBrickIndex(out ushort index))
+                    throw new InvalidOperationException("[ChunkLoading] Semaphore out of alignment with brick pool");
+                brickIndices[reserved++] = index;
             }
-        }
 
-        // The rented buffer may be larger than asked for, so only the first voxelsToLoad entries
-        // are passed on.
-        using var voxelsOwner = MemoryPool<uint>.Shared.Rent(voxelsToLoad);
-        packedVoxels.CopyTo(voxelsOwner.Memory.Slice(0, voxelsToLoad).Span);
-        ct.ThrowIfCancellationRequested();
-        _memoryManager.SetChunkBricks(data, brickIndices, voxelsOwner.Memory.Slice(0, voxelsToLoad).Span);
+            List<uint> packedVoxels = [];
+            int faceVisibilityIdx = 1;
+
+            // The finest level stores face bytes in intake order, from index 32767 down, so reading
+            // them from the end lines them up with the occupancy bits scanned upward.
+            if (data.LoadState == 5)
+            {
+                for (int i = 0; faceVisibilityIdx <= voxelsToLoad && i < data.Chunk.LOD5Occupancy.Length; i++)
+                    if (data.Chunk.LOD5Occupancy[i]) packedVoxels.Add(_memoryManager.OctToBlock[i] + ((uint)data.Chunk.LOD5FaceVisibility[^faceVisibilityIdx++] << 26));
+            }
+            else
+            {
+                for (int i = 0; i < data.Chunk.LODData[data.LoadState].Length; i++)
+                {
+                    uint vis = data.Chunk.LODData[data.LoadState][i];
+                    if (vis == 0) continue;
+                    // The packed value is the block index in the low bits and the face flags shifted
+                    // into bits 26 and up.
+                    packedVoxels.Add(_memoryManager.OctToBlock[i] + (vis << 26));
+                }
+            }
+
+            // The rented buffer may be larger than asked for, so only the first voxelsToLoad entries
+            // are passed on.
+            using var voxelsOwner = MemoryPool<uint>.Shared.Rent(voxelsToLoad);
+            packedVoxels.CopyTo(voxelsOwner.Memory.Slice(0, voxelsToLoad).Span);
+            ct.ThrowIfCancellationRequested();
+            _memoryManager.SetChunkBricks(data, brickIndices, voxelsOwner.Memory.Slice(0, voxelsToLoad).Span);
+        }
+        catch
+        {
+            // Bricks reserved before a cancellation or an error go back to the pool; SetChunkBricks,
+            // the last call, takes them only once it has run.
+            _memoryManager.FreeBricks(brickIndices[..reserved]);
+            throw;
+        }
     }
 
     public override string GetStatsString() => base.GetStatsString() + $"Brick pool semaphore: {_brickPoolSemaphore.CurrentCount}";
