@@ -116,12 +116,14 @@ public class ChunkMemoryTests
         Until(game, () => LoaderStats().Contains("InFlight 1 "));
         var row = Manager.ChunkPool.First(c => c != null);
 
-        // Feedback asks for that level again, then for level 5.
+        // Feedback asks for that level again, then for level 5. Each request is met before the
+        // bricks come free: the repeated one gives back its worker slot, the level 5 one waits in its.
         foreach (uint level in (uint[])[3, 5])
         {
             lock (GLDevice.Gate) MemoryMarshal.Cast<byte, uint>(GLDevice.Buffers[Manager.FeedbackBuffer].AsSpan())[(int)row.ChunkPoolIndex] = level;
             Manager.DispatchProcessing(Manager.FeedbackRegions[0]);
             game.RenderFrame(0.016f);
+            Until(game, () => LoaderStats().Contains($"Processing throttle {(level == 3 ? 3 : 2)}  InFlight 1  Channel 0 "));
         }
         Manager.BrickPoolSemaphore.Release(held);
         Until(game, () => Record(row.ChunkPoolIndex).Level == 5);
