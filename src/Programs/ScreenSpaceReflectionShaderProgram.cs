@@ -11,7 +11,7 @@ namespace RenriLia.Programs
 	/// Renders screen-space reflections. Uniform setters queue a value only when it differs from
 	/// the cached field, so the cache must always mirror what the shader last received.
 	/// </summary>
-	internal class ScreenSpaceReflectionShaderProgram(RenriLiaModSystem cf) : UniformQueueShaderProgram("renrilia", cf.LogInterceptor)
+	internal class ScreenSpaceReflectionShaderProgram(RenriLiaModSystem mod) : UniformQueueShaderProgram("renrilia", mod.LogInterceptor)
 	{
 		private int _gBuffer;
 		private int _cameraDepth;
@@ -29,9 +29,9 @@ namespace RenriLia.Programs
 		private Vec2f _halfSizeNearPlane;
 		private OnSettingsChanged<int> _viewDistanceWatcher;
 
-		private SettingsManager _modSettings => cf.ModSettings;
-		private Events _modEvents => cf.Events;
-		private ISettings _gameSettings => cf.CApi.Settings;
+		private SettingsManager _modSettings => mod.ModSettings;
+		private Events _modEvents => mod.Events;
+		private ISettings _gameSettings => mod.CApi.Settings;
 
 		protected override void SetPrefix()
 		{

@@ -31,40 +31,40 @@ namespace RenriLia.Programs
 		/// </summary>
 		public override bool Compile()
 		{
-			bool num = true;
-			HashSet<string> hashSet = new HashSet<string>();
+			bool success = true;
+			HashSet<string> uniformNames = new HashSet<string>();
 			if (VertexShader != null)
 			{
-				num &= CompileShader(VertexShader);
-				collectUniformNames.Invoke(this, new object[] { VertexShader.Code, hashSet });
+				success &= CompileShader(VertexShader);
+				collectUniformNames.Invoke(this, new object[] { VertexShader.Code, uniformNames });
 			}
 
 			if (FragmentShader != null)
 			{
-				num &= CompileShader(FragmentShader);
-				collectUniformNames.Invoke(this, new object[] { FragmentShader.Code, hashSet });
+				success &= CompileShader(FragmentShader);
+				collectUniformNames.Invoke(this, new object[] { FragmentShader.Code, uniformNames });
 			}
 
 			if (GeometryShader != null)
 			{
-				num &= CompileShader(GeometryShader);
-				collectUniformNames.Invoke(this, new object[] { GeometryShader.Code, hashSet });
+				success &= CompileShader(GeometryShader);
+				collectUniformNames.Invoke(this, new object[] { GeometryShader.Code, uniformNames });
 			}
 
 			if (ComputeShader != null)
 			{
-				num &= CompileShader(ComputeShader);
-				collectUniformNames.Invoke(this, new object[] { ComputeShader.Code, hashSet });
+				success &= CompileShader(ComputeShader);
+				collectUniformNames.Invoke(this, new object[] { ComputeShader.Code, uniformNames });
 			}
 
 
 			// The overall result stays false if any stage failed, but linking is still attempted.
-			num &= CreateShaderProgram(this);
+			success &= CreateShaderProgram(this);
 
 			// Get the locations of all of the uniform variables.
 			// We can keep these around and reuse them repeatedly from now on.
 			string uniformsNotFoundList = "";
-			foreach (string item in hashSet)
+			foreach (string item in uniformNames)
 			{
 				// A location of -1 means the linker removed the uniform or it never existed. It is
 				// still cached, because GL ignores writes to location -1.
@@ -87,16 +87,15 @@ namespace RenriLia.Programs
 			}
 
 
-			return num;
+			return success;
 
 		}
 
-		public static void LoadComputeShader(string passname, ShaderProgramCompute program)
+		public static void LoadComputeShader(string passName, ShaderProgramCompute program)
 		{
-			program.PassName = passname;
+			program.PassName = passName;
 			Vintagestory.Common.AssetManager assetManager = ScreenManager.Platform.AssetManager;
 			string stageExt = ".comp";
-			string passName = program.PassName;
 			// Loads from "shaders/<passname>.comp" in the program's asset domain.
 			AssetLocation loc = new AssetLocation(program.AssetDomain, "shaders/" + passName + stageExt);
 			IAsset asset = assetManager.TryGet_BaseAssets(loc);
@@ -132,10 +131,10 @@ namespace RenriLia.Programs
 			// nested includes.
 			return MatchIncludeLine().Replace(shaderCode, delegate(Match m)
 			{
-				string lowerInvariant = m.Groups[1].Value.Trim().ToLowerInvariant();
+				string includeName = m.Groups[1].Value.Trim().ToLowerInvariant();
 				// The include is recorded on the program, keyed by its lower-cased name.
-				program.includes.Add(lowerInvariant);
-				return includeRegistry[lowerInvariant];
+				program.includes.Add(includeName);
+				return includeRegistry[includeName];
 			});
 		}
 
@@ -149,24 +148,24 @@ namespace RenriLia.Programs
 		public bool CreateShaderProgram(ShaderProgramCompute program)
 		{
 			bool success = true;
-			int programmid = GL.CreateProgram();
-			program.ProgramId = programmid;
+			int programId = GL.CreateProgram();
+			program.ProgramId = programId;
 
 			if (program.VertexShader != null)
 			{
-				GL.AttachShader(programmid, program.VertexShader.ShaderId);
+				GL.AttachShader(programId, program.VertexShader.ShaderId);
 			}
 			if (program.FragmentShader != null)
 			{
-				GL.AttachShader(programmid, program.FragmentShader.ShaderId);
+				GL.AttachShader(programId, program.FragmentShader.ShaderId);
 			}
 			if (program.GeometryShader != null)
 			{
-				GL.AttachShader(programmid, program.GeometryShader.ShaderId);
+				GL.AttachShader(programId, program.GeometryShader.ShaderId);
 			}
 			if (program.ComputeShader != null)
 			{
-				GL.AttachShader(programmid, program.ComputeShader.ShaderId);
+				GL.AttachShader(programId, program.ComputeShader.ShaderId);
 			}
 
 			// Attribute locations must be bound before GL.LinkProgram to take effect.
@@ -175,10 +174,10 @@ namespace RenriLia.Programs
 				GL.BindAttribLocation(program.ProgramId, val.Key, val.Value);
 			}
 
-			GL.LinkProgram(programmid);
+			GL.LinkProgram(programId);
 			int[] linkStatus = new int[1];
-			GL.GetProgram(programmid, GetProgramParameterName.LinkStatus, linkStatus);
-			string infoLog = GL.GetProgramInfoLog(programmid);
+			GL.GetProgram(programId, GetProgramParameterName.LinkStatus, linkStatus);
+			string infoLog = GL.GetProgramInfoLog(programId);
 
 			// GL reports a successful link as 1 (GL_TRUE).
 			if (linkStatus[0] != 1)
@@ -196,8 +195,8 @@ namespace RenriLia.Programs
 
 		internal bool CompileShader(Shader shader)
 		{
-			int num = GL.CreateShader(shader.shaderType);
-			shader.ShaderId = num;
+			int shaderId = GL.CreateShader(shader.shaderType);
+			shader.ShaderId = shaderId;
 
 			string sourceCode = shader.Code;
 
@@ -223,13 +222,13 @@ namespace RenriLia.Programs
 				sourceCode = sourceCode.Insert(insertIndex, shader.PrefixCode);
 			}
 
-			GL.ShaderSource(num, sourceCode);
-			GL.CompileShader(num);
-			int[] array = new int[1];
-			GL.GetShader(num, ShaderParameter.CompileStatus, array);
-			if (array[0] != 1)
+			GL.ShaderSource(shaderId, sourceCode);
+			GL.CompileShader(shaderId);
+			int[] compileStatus = new int[1];
+			GL.GetShader(shaderId, ShaderParameter.CompileStatus, compileStatus);
+			if (compileStatus[0] != 1)
 			{
-				string infoLogMessage = GL.GetShaderInfoLog(num);
+				string infoLogMessage = GL.GetShaderInfoLog(shaderId);
 
 				RenriLiaModSystem.Instance.Log(EnumLogType.Error, "Shader compile error in " + PassName + " " + infoLogMessage.TrimEnd());
 				RenriLiaModSystem.Instance.Log(EnumLogType.VerboseDebug, sourceCode);

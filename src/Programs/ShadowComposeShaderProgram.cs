@@ -9,7 +9,7 @@ namespace RenriLia.Programs
 	/// <summary>
 	/// Composes terrain and cloud shadows. Same change-only uniform cache as the other programs.
 	/// </summary>
-	class ShadowComposeShaderProgram(RenriLiaModSystem cf) : UniformQueueShaderProgram("renrilia", cf.LogInterceptor)
+	class ShadowComposeShaderProgram(RenriLiaModSystem mod) : UniformQueueShaderProgram("renrilia", mod.LogInterceptor)
 	{
 		private bool _uniformsReady;
 		private bool _terrainShadowsEnabled;
@@ -20,8 +20,8 @@ namespace RenriLia.Programs
 		private Vec3f _sunPosition;
 		private Vec3f _cloudspaceOrigin;
 
-		private SettingsManager _modSettings => cf.ModSettings;
-		private ISettings _gameSettings => cf.CApi.Settings;
+		private SettingsManager _modSettings => mod.ModSettings;
+		private ISettings _gameSettings => mod.CApi.Settings;
 
 		/// <summary>
 		/// The bool is formatted by interpolation, giving "True" or "False" rather than 1 or 0.

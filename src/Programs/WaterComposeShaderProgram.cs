@@ -10,7 +10,7 @@ using static OpenTK.Graphics.OpenGL.GL;
 
 namespace RenriLia.Programs
 {
-    internal partial class WaterComposeShaderProgram(RenriLiaModSystem ci) : UniformQueueShaderProgram("renrilia", ci.LogInterceptor)
+    internal partial class WaterComposeShaderProgram(RenriLiaModSystem mod) : UniformQueueShaderProgram("renrilia", mod.LogInterceptor)
     {
         #region Private Fields
         private bool _skyboxReflectionsEnabled;
@@ -44,9 +44,9 @@ namespace RenriLia.Programs
         #region Private Properties
         private OnSettingsChanged<int> _viewDistanceWatcher;
 
-        private readonly Events _modEvents = ci.Events;
-        private SettingsManager _modSettings => ci.ModSettings;
-        private ISettings _gameSettings => ci.CApi.Settings;
+        private readonly Events _modEvents = mod.Events;
+        private SettingsManager _modSettings => mod.ModSettings;
+        private ISettings _gameSettings => mod.CApi.Settings;
         #endregion
 
         #region Virtual members

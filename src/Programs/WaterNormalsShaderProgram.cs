@@ -12,10 +12,10 @@ namespace RenriLia.Programs;
 /// Shader wrapper for the water surface; each property sends its uniform only when the value
 /// changes, so repeated per-frame assignments of an unchanged value cost nothing.
 /// </summary>
-internal class WaterNormalsShaderProgram(RenriLiaModSystem cj) : UniformQueueShaderProgram("renrilia", cj.LogInterceptor) {
-  private SettingsManager _modSettings => cj.ModSettings;
-  private Events _modEvents => cj.Events;
-  private ISettings _gameSettings => cj.CApi.Settings;
+internal class WaterNormalsShaderProgram(RenriLiaModSystem mod) : UniformQueueShaderProgram("renrilia", mod.LogInterceptor) {
+  private SettingsManager _modSettings => mod.ModSettings;
+  private Events _modEvents => mod.Events;
+  private ISettings _gameSettings => mod.CApi.Settings;
   
   private bool _wavesEnabled;
   private float _time;
@@ -81,9 +81,9 @@ internal class WaterNormalsShaderProgram(RenriLiaModSystem cj) : UniformQueueSha
     
     // SetDefaults must follow Compile so its uniforms are queued against the freshly compiled
     // program.
-    var b = Compile();
+    bool result = Compile();
     SetDefaults();
-    return b;
+    return result;
   }
   
   public bool WavesEnabled {
@@ -273,7 +273,7 @@ internal class WaterNormalsShaderProgram(RenriLiaModSystem cj) : UniformQueueSha
   /// 1920x1080 yields (1.778, 1). ScreenSize must be set first and have a nonzero height.
   /// </summary>
   private void OnScreenChanged() {
-    float f = (float)Math.Tan((double)(FieldOfView / 2f));
+    float f = (float)Math.Tan(FieldOfView / 2f);
     HalfSizeNearPlane = new(f * ScreenSize.Width / ScreenSize.Height, f);
   }
   
