@@ -35,7 +35,7 @@ namespace RenriLia.Effects
             _framebuffers = new FrameBufferRef[Enum.GetNames(typeof(EnumShadowEffectsFBO)).Length];
             // The command processor is added before the draw renderer because the draw consumes
             // the command and count buffers the compute pass fills.
-            _renderers.Add(new(RenderParams.ChunkCommandProcesser, CreateHorizonDrawCommandBuffer));
+            _renderers.Add(new(RenderParams.ChunkCommandProcessor, CreateHorizonDrawCommandBuffer));
             _renderers.Add(new(RenderParams.HorizonDraw, DrawHorizonDrawCommandBuffer));
             foreach (var renderer in _renderers) {
                 _mod.CApi.Event.RegisterRenderer(renderer, renderer.RenderStage, renderer.ProfilingName);

@@ -70,7 +70,7 @@ namespace RenriLia.Effects
 
             _mod.ModSettings.OnExtendShadowmapCascadesChanged += OnExtendCascadesChanged;
 
-            _renderers.Add(new SydanexRenderer(RenderParams.ChunkCommandProcesser, CreateShadowmapDrawCommandBuffer));
+            _renderers.Add(new SydanexRenderer(RenderParams.ChunkCommandProcessor, CreateShadowmapDrawCommandBuffer));
             _renderers.Add(new SydanexRenderer(RenderParams.ShadowmapDraw, DrawShadowmapDrawCommandBuffer));
             foreach (SydanexRenderer _r in _renderers)
             {
@@ -165,7 +165,7 @@ namespace RenriLia.Effects
                 // every frame.
                 GL.NamedBufferStorage(_shadowmapAtomicCountBuffer, 2 * sizeof(uint), IntPtr.Zero, 0);
                 // Kept over a rebuild: the loaded programs hold it, and its size is not the screen's.
-                _shadowmapMatrixUBO ??= NamedUBO.CreateWIthType<float>(1, "ShadowmapMatrixes", 4, 16);
+                _shadowmapMatrixUBO ??= NamedUBO.CreateWithType<float>(1, "ShadowmapMatrixes", 4, 16);
 
                 // The old texture is deleted first because TexStorage3D cannot resize immutable
                 // storage.

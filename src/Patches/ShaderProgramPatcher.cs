@@ -56,8 +56,8 @@ class ShaderProgramPatcher {
     // Binds NamedUBO blocks after every compile, since a new ProgramId needs its block bindings
     // set again.
     foreach (var uboRef in __instance.ubos.Values) {
-      if (uboRef is NamedUBO) {
-	(uboRef as NamedUBO).BindToProgram(__instance.ProgramId);
+      if (uboRef is NamedUBO namedUbo) {
+	namedUbo.BindToProgram(__instance.ProgramId);
       }
     }
   }

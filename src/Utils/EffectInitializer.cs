@@ -10,13 +10,13 @@ using Vintagestory.GameContent;
 namespace RenriLia.Utils;
 
 /// <summary>
-/// Dummy renderer to initialize the actual effects with one additional update cycle so Vintocraft can finish creating the framebuffers first.<br />
+/// Dummy renderer to initialize the actual effects with one additional update cycle so Vintagestory can finish creating the framebuffers first.<br />
 /// Workaround to eliminate effects arbitrarily running a frame late based on whether the hook points are registered on LoadGUI or StartPostBootStream.
 /// </summary>
 internal class EffectInitializer : IRenderer
 {
 	private readonly RenriLiaModSystem _mod;
-	private readonly EffectManager _effectManger;
+	private readonly EffectManager _effectManager;
 
 	public readonly string ProfilingName;
 	public static EnumRenderStage RenderStage => EnumRenderStage.AfterFinalComposition;
@@ -35,7 +35,7 @@ internal class EffectInitializer : IRenderer
 	public EffectInitializer(RenriLiaModSystem mod, EffectManager effectManager, string effectName)
 	{
 		_mod = mod;
-		_effectManger = effectManager;
+		_effectManager = effectManager;
 		ProfilingName = "sydanex:initializer_" + effectName;
 		RenderOrder = s_nextRenderOrder;
 		s_nextRenderOrder += 0.01;
@@ -68,7 +68,7 @@ internal class EffectInitializer : IRenderer
 	/// </summary>
 	public void OnRenderFrame(float deltaTime, EnumRenderStage stage)
 	{
-		_effectManger.OnFirstFrameRendered();
+		_effectManager.OnFirstFrameRendered();
 		Unregister();
 	}
 

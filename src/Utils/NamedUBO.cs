@@ -23,7 +23,7 @@ internal class NamedUBO : UBORef
 	/// Size is the byte size of one T; with a 16-byte T, count 4 and valuesPerItem 2 the buffer is
 	/// 16*8 = 128 bytes.
 	/// </summary>
-	public static NamedUBO CreateWIthType<T>(int bindingPoint, string blockName, int count, int valuesPerItem = 1)
+	public static NamedUBO CreateWithType<T>(int bindingPoint, string blockName, int count, int valuesPerItem = 1)
 	{
 		NamedUBO ubo = new()
 		{
@@ -83,9 +83,9 @@ internal class NamedUBO : UBORef
 			throw new ArgumentException($"Supplied struct must be of byte size {Size} but has size {Unsafe.SizeOf<T>()}");
 		}
 
-		using (GCHandleProvider HandleProvider = new(data))
+		using (GCHandleProvider handleProvider = new(data))
 		{
-			GL.NamedBufferSubData(Handle, 0, Size, HandleProvider.Pointer);
+			GL.NamedBufferSubData(Handle, 0, Size, handleProvider.Pointer);
 		}
 	}
 
@@ -100,9 +100,9 @@ internal class NamedUBO : UBORef
 			throw new ArgumentException($"Supplied struct must be of byte size {Size} but has size {Unsafe.SizeOf<T>()}");
 		}
 
-		using (GCHandleProvider HandleProvider = new(data))
+		using (GCHandleProvider handleProvider = new(data))
 		{
-			GL.NamedBufferSubData(Handle, offset, size, HandleProvider.Pointer);
+			GL.NamedBufferSubData(Handle, offset, size, handleProvider.Pointer);
 		}
 	}
 

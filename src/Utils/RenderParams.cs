@@ -34,7 +34,7 @@ internal readonly record struct RenderParams()
 	public static readonly Renderer CloudShadowBlur = new(0.01, 9999, EnumRenderStage.Opaque, "sydanex:cloudshadowblur");
 	public static readonly Renderer CloudmapMip = new(0.31, 9999, EnumRenderStage.OIT, "sydanex:cloudmapmip");
 	public static readonly Renderer MemoryManagerTasks = new(0, 9999, EnumRenderStage.Before, "sydanex:memorymanagertasks");
-	public static readonly Renderer ChunkCommandProcesser = new(0.1, 9999, EnumRenderStage.Before, "sydanex:chunkcommandprossesser");
+	public static readonly Renderer ChunkCommandProcessor = new(0.1, 9999, EnumRenderStage.Before, "sydanex:chunkcommandprossesser");
 	/// <summary>
 	/// ShadowmapDraw and HorizonDraw share 0.9 but sit in different stages, so they never compete
 	/// for order.
