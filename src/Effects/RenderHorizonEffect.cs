@@ -123,15 +123,13 @@ namespace RenriLia.Effects
             _textureNames["outColor"] = _mod.CApi.Render.FrameBuffers[(int)EnumFrameBuffer.Primary].ColorTextureIds[0];
             TryDeleteOwnedTexture(HorizonDepthHandle);
             GetTextureID(HorizonDepthHandle);
-            FrameBufferRef horizonRef;
-            var fboStruct = new FrameBufferRef() {
+            var horizonRef = new FrameBufferRef() {
                 FboId = GL.GenFramebuffer(),
                 Width = _screenSize.Width,
                 Height = _screenSize.Height,
                 ColorTextureIds = [_textureNames["outColor"]],
                 DepthTextureId = _newTextureNames[HorizonDepthHandle]
             };
-            horizonRef = fboStruct;
             GL.BindFramebuffer(FramebufferTarget.Framebuffer, horizonRef.FboId);
 
             GL.BindTexture(TextureTarget.Texture2D, _newTextureNames[HorizonDepthHandle]);
@@ -171,7 +169,7 @@ namespace RenriLia.Effects
                 return;
             if (_debug) GL.PushDebugGroup(DebugSourceExternal.DebugSourceThirdParty, 0, -1, "Sydanex: Horizon Commands");
             // Set camera X and Z to origin
-            Vec3d cameraOrigin = new(0, ((EntityPlayer)_mod.Client.EntityPlayer).LocalEyePos.Y, 0);
+            Vec3d cameraOrigin = new(0, _mod.Client.EntityPlayer.LocalEyePos.Y, 0);
             if (_mod.Client.Player.CameraMode != EnumCameraMode.FirstPerson) {
                 // In third person the ray starts behind the eye, offset by the camera distance
                 // against the forward vector.

@@ -106,7 +106,7 @@ namespace RenriLia.VoxelSpriteRenderer
                 if (inflightID != processID)
                 {
                     await inflight.TCS.Task;
-                    _ = Task.Run(()=>EnqueueAsync(item,itemHash,processID,ct), ct)!;
+                    _ = Task.Run(()=>EnqueueAsync(item,itemHash,processID,ct), ct);
                 }
                 else _processingThrottle.Release();
             }
@@ -147,7 +147,7 @@ namespace RenriLia.VoxelSpriteRenderer
             _channel.Writer.Complete();
 
             // The worker gets two seconds to drain the channel before cancellation.
-            if (_worker is var task&& task == await Task.WhenAny(_worker, Task.Delay(TimeSpan.FromSeconds(2))))
+            if (_worker == await Task.WhenAny(_worker, Task.Delay(TimeSpan.FromSeconds(2))))
             {
                 RenriLiaModSystem.Instance.Log(EnumLogType.Notification, ProcessName + " threads completed gracefully.");
             }
