@@ -32,7 +32,7 @@ namespace RenriLia.Effects
         // Shadowmap
         private ShadowmapProgram _shadowmapProgram;
         private const string ShadowNearDepthHandle = "shadowneardepth";
-        private const string ShadowFarDepthHandle = "shadownfardepth";
+        private const string ShadowFarDepthHandle = "shadowfardepth";
 
         /// <summary>
         /// Near and far cascade indirect draw commands; each holds room for 80000 commands, though
@@ -159,7 +159,7 @@ namespace RenriLia.Effects
                 _shadowmapFarCommandBuffer = _cmdBuffers[1];
                 GL.NamedBufferStorage(_shadowmapFarCommandBuffer, 80000 * Marshal.SizeOf<DAICommand>(), IntPtr.Zero, 0);
                 _shadowmapChunkUniformSSBO = _cmdBuffers[2];
-                GL.NamedBufferStorage(_shadowmapChunkUniformSSBO, 5000 * Marshal.SizeOf<ChunkUniformData>(), IntPtr.Zero, 0);
+                GL.NamedBufferStorage(_shadowmapChunkUniformSSBO, ChunkMemoryManager.ChunkPoolSize * Marshal.SizeOf<ChunkUniformData>(), IntPtr.Zero, 0);
                 _shadowmapAtomicCountBuffer = _cmdBuffers[3];
                 // Zeroed after each shadow draw, so the compute pass starts counting from zero
                 // every frame.

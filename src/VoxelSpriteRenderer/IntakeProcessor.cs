@@ -150,7 +150,7 @@ internal class IntakeProcessor : ChunkAsyncProcessor<ChunkIntakeData>
     }
 
     /// <summary>
-    /// The figure in brackets assumes a pool size of 5000.
+    /// The figure in brackets is the number of pool slots taken.
     /// </summary>
-    public override string GetStatsString() => base.GetStatsString() + $"Chunk pool semaphore: {_chunkPoolSemaphore.CurrentCount} ({5000 - _chunkPoolSemaphore.CurrentCount})";
+    public override string GetStatsString() => base.GetStatsString() + $"Chunk pool semaphore: {_chunkPoolSemaphore.CurrentCount} ({ChunkMemoryManager.ChunkPoolSize - _chunkPoolSemaphore.CurrentCount})";
 }

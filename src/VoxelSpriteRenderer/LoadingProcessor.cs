@@ -43,7 +43,7 @@ internal class LoadingProcessor : ChunkAsyncProcessor<ChunkLoadingData>
     private async Task LoadLevelOfDetail(ChunkLoadingData data, CancellationToken ct)
     {
         int voxelsToLoad = data.Chunk.LODCount[data.LoadState];
-        int brickCount = Math.Min(4, (voxelsToLoad + 1024 - 1) / 1024);
+        int brickCount = Math.Min(4, (voxelsToLoad + ChunkMemoryManager.BrickSize - 1) / ChunkMemoryManager.BrickSize);
         ushort[] brickIndices = new ushort[brickCount];
 
         int reserved = 0;
