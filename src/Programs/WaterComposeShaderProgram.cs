@@ -413,14 +413,14 @@ namespace RenriLia.Programs
                     float halfWidth = 0.5f * _screenSize.Width;
                     float halfHeight = 0.5f * _screenSize.Height;
 
-                    var pixelProjMtx = Mat4f.Create();
-                    Mat4f.Identity(pixelProjMtx);
-                    pixelProjMtx[0] = halfWidth;
-                    pixelProjMtx[5] = halfHeight;
-                    pixelProjMtx[12] = halfWidth;
-                    pixelProjMtx[13] = halfHeight;
+                    var pixelMatrix = Mat4f.Create();
+                    Mat4f.Identity(pixelMatrix);
+                    pixelMatrix[0] = halfWidth;
+                    pixelMatrix[5] = halfHeight;
+                    pixelMatrix[12] = halfWidth;
+                    pixelMatrix[13] = halfHeight;
 
-                    PixelMatrix = pixelProjMtx;
+                    PixelMatrix = pixelMatrix;
 
                     OnScreenChanged();
                 }
@@ -464,9 +464,9 @@ namespace RenriLia.Programs
             // The vertical half size is tan(fov/2) and the horizontal one is scaled by the aspect
             // ratio. For example, a 90° fov at 1920x1080 gives (1.778, 1). This needs ScreenSize
             // to be set and its height to be nonzero.
-            float tanHalfFov_x = (float)Math.Tan(FieldOfView / 2.0f);
+            float tanHalfFov = (float)Math.Tan(FieldOfView / 2.0f);
 
-            HalfSizeNearPlane = new Vec2f(tanHalfFov_x * ScreenSize.Width / ScreenSize.Height, tanHalfFov_x);
+            HalfSizeNearPlane = new Vec2f(tanHalfFov * ScreenSize.Width / ScreenSize.Height, tanHalfFov);
         }
 
         private void OnViewDistanceChanged(int e) => ViewDistance = e;
